@@ -242,17 +242,18 @@ namespace lormeRa
                     {
                         try
                         {
-                            SharpDX.DirectInput.Joystick joystick = new SharpDX.DirectInput.Joystick(diDevice, device.InstanceGuid);
-
-                            // Interface paths containing "ig_" belong to XInput devices, which
-                            // already have their own slots, so these are left out of the
-                            // DirectInput list.
-                            if (joystick == null || joystick.Properties.InterfacePath.Contains("ig_"))
+                            using (SharpDX.DirectInput.Joystick joystick = new SharpDX.DirectInput.Joystick(diDevice, device.InstanceGuid))
                             {
-                                checkResult = false;
-                                dinputDevice.Remove(device);
+                                // Interface paths containing "ig_" belong to XInput devices, which
+                                // already have their own slots, so these are left out of the
+                                // DirectInput list.
+                                if (joystick == null || joystick.Properties.InterfacePath.Contains("ig_"))
+                                {
+                                    checkResult = false;
+                                    dinputDevice.Remove(device);
 
-                                break;
+                                    break;
+                                }
                             }
                         }
                         catch (System.Exception)
@@ -630,9 +631,9 @@ namespace lormeRa
                 case MainWindow.DEVICE_TYPE.DEVICE_TYPE_JOYSTICK1:
                     foreach (TextBox textBox in padItemList)
                     {
-                        // Joystick bindings are stored exactly as the box text: a MY_JOYPAD_KEY
-                        // name or the current DISABLED label.
-                        WritePrivateProfileString(iniSection, textBox.Name, textBox.Text, iniFilePath);
+                        // Joystick bindings are stored as the box text, a MY_JOYPAD_KEY name, or
+                        // "(Disabled)" for DISABLED.
+                        WritePrivateProfileString(iniSection, textBox.Name, (textBox.Text == DISABLED) ? "(Disabled)" : textBox.Text, iniFilePath);
                     }
                     break;
 
@@ -805,8 +806,8 @@ namespace lormeRa
                         // (nonzero Value). A release or an empty buffer latches nothing.
                         if (0 < buff.Length && buff[buff.Length-1].Value != 0)
                         {
-                            uiAsignWait = true;
                             state = buff[buff.Length-1];
+                            uiAsignWait = true;
                         }
                     }
                     catch (SharpDX.SharpDXException)
@@ -1164,6 +1165,7 @@ namespace lormeRa
             {
                 guid = System.Guid.Empty;
                 name = MainWindow.DISCONNECTED;
+                diJoystick?.Dispose();
                 diJoystick = null;
                 nowKey = 0;
                 oldKey = 0;
@@ -1220,7 +1222,7 @@ namespace lormeRa
 
                 //-------------------------------------------------
 
-                for (int i = 0; i < 31; i++)
+                for (int i = 0; i < 16; i++)
                 {
                     if (state.Buttons[i])
                     {

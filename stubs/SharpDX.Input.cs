@@ -39,9 +39,13 @@ namespace SharpDX.DirectInput
         public string InterfacePath { get; set; } = "";
     }
 
-    public abstract class Device
+    public abstract class Device : IDisposable
     {
         public DeviceProperties Properties { get; } = new DeviceProperties();
+
+        public void Dispose()
+        {
+        }
 
         public void Acquire()
         {
