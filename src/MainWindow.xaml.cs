@@ -219,7 +219,7 @@ namespace lormeRa
             {
                 keyboard.Update();
 
-                for (int i = 0; i < xinputDevice.Count(); i++)
+                for (int i = 0; i < xinputDevice.Length; i++)
                 {
                     // An empty string means connected. UpdateKeyAsign greys an item out by looking
                     // for DISCONNECTED in its text.
@@ -333,7 +333,7 @@ namespace lormeRa
 
                             // Keys with no game token (null in s_DIKtoNUIK) mark the box DISABLED
                             // with a beep instead of binding.
-                            if (MainWindow.myKeyboardState.GetNuKeyString((ret).ToString()) != null)
+                            if (MainWindow.myKeyboardState.GetNuKeyString(ret.ToString()) != null)
                             {
                                 targetTextbox.Text = cultureSetting.GetCurrentCultureKeyStr(ret);
 
@@ -365,7 +365,7 @@ namespace lormeRa
 
                             if (result != null)
                             {
-                                targetTextbox.Text = result.ToString();
+                                targetTextbox.Text = result;
 
                                 var focusedElement = Keyboard.FocusedElement as FrameworkElement;
                                 if (focusedElement != null)
@@ -645,7 +645,7 @@ namespace lormeRa
                         // which Load shows as DISABLED.
                         Key ret = cultureSetting.GetDIKCode(textBox.Text);
 
-                        string nuKey = MainWindow.myKeyboardState.GetNuKeyString((ret).ToString());
+                        string nuKey = MainWindow.myKeyboardState.GetNuKeyString(ret.ToString());
                         if (nuKey != null)
                         {
                             WritePrivateProfileString(iniSection, textBox.Name, nuKey, iniFilePath);
@@ -1088,7 +1088,7 @@ namespace lormeRa
                 {
                     if (inputKey == s_DIKtoNUIK[i])
                     {
-                        return (Key)System.Enum.ToObject(typeof(Key), i);
+                        return (Key)i;
                     }
                 }
                 return Key.Unknown;
@@ -1228,7 +1228,7 @@ namespace lormeRa
                     {
                         Debug.WriteLine("button " + i);
                         // Buttons start at bit 16, matching BUTTON_0 = 16 in MY_JOYPAD_KEY.
-                        nowKey |= (uint)(1) << (16+i);
+                        nowKey |= 1u << (16+i);
                     }
                 }
 
@@ -1238,7 +1238,7 @@ namespace lormeRa
                     // Dividing hundredths of a degree by 9000 picks bit 12 to 15 for 0, 9000,
                     // 18000 and 27000. A diagonal such as 4500 falls to the lower one (4500 / 9000
                     // = 0). A negative reading means the hat is centred and sets nothing.
-                    nowKey |= (uint)(1) << (12 + state.PointOfViewControllers[0] / 9000);
+                    nowKey |= 1u << (12 + state.PointOfViewControllers[0] / 9000);
                 }
 
                 // Maps the raw axis to about -1..1, assuming a 0..65535 range: 0 gives -1.0, 32767
@@ -1267,37 +1267,37 @@ namespace lormeRa
                 if (Math.Abs(x) > (xNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("X " + ((x >= 0) ? "(+)" : "(-)"));
-                    nowKey |= (uint)(1) << ((x >= 0) ? 0 : 1);
+                    nowKey |= 1u << ((x >= 0) ? 0 : 1);
                 }
 
                 if (Math.Abs(y) > (yNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("Y " + ((y >= 0) ? "(+)" : "(-)"));
-                    nowKey |= (uint)(1) << ((y >= 0) ? 2 : 3);
+                    nowKey |= 1u << ((y >= 0) ? 2 : 3);
                 }
 
                 if (Math.Abs(z) > (zNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("Z " + ((z >= 0) ? "(+)" : "(-)"));
-                    nowKey |= (uint)(1) << ((z >= 0) ? 4 : 5);
+                    nowKey |= 1u << ((z >= 0) ? 4 : 5);
                 }
 
                 if (Math.Abs(rx) > (xrNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("Rx " + ((rx >= 0) ? "(+)" : "(-)"));
-                    nowKey |= (uint)(1) << ((rx >= 0) ? 6 : 7);
+                    nowKey |= 1u << ((rx >= 0) ? 6 : 7);
                 }
 
                 if (Math.Abs(ry) > (yrNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("Ry " + ((ry >= 0) ? "(+)" : "(-)"));
-                    nowKey |= (uint)(1) << ((ry >= 0) ? 8 : 9);
+                    nowKey |= 1u << ((ry >= 0) ? 8 : 9);
                 }
 
                 if (Math.Abs(rz) > (zrNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("Rz " + ((rz >= 0) ? "(+)" : "(-)"));
-                    nowKey |= (uint)(1) << ((rz >= 0) ? 10 : 11);
+                    nowKey |= 1u << ((rz >= 0) ? 10 : 11);
                 }
             }
 
@@ -1314,7 +1314,7 @@ namespace lormeRa
                     // outrank the POV hat and the hat outranks buttons.
                     for (int i = 0; i < 32; i++)
                     {
-                        if ((result & (((ulong)1) << i)) != 0)
+                        if ((result & (1u << i)) != 0)
                         {
                             Debug.WriteLine("press : " + ((MY_JOYPAD_KEY)i).ToString());
                             
