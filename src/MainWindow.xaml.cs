@@ -1227,8 +1227,7 @@ namespace lormeRa
                     if (state.Buttons[i])
                     {
                         Debug.WriteLine("button " + i);
-                        // Buttons start at bit 16, matching BUTTON_0 = 16 in MY_JOYPAD_KEY.
-                        nowKey |= 1u << (16+i);
+                        nowKey |= 1u << ((int)MY_JOYPAD_KEY.BUTTON_0 + i);
                     }
                 }
 
@@ -1238,7 +1237,7 @@ namespace lormeRa
                     // Dividing hundredths of a degree by 9000 picks bit 12 to 15 for 0, 9000,
                     // 18000 and 27000. A diagonal such as 4500 falls to the lower one (4500 / 9000
                     // = 0). A negative reading means the hat is centred and sets nothing.
-                    nowKey |= 1u << (12 + state.PointOfViewControllers[0] / 9000);
+                    nowKey |= 1u << ((int)MY_JOYPAD_KEY.POV_DIR0 + state.PointOfViewControllers[0] / 9000);
                 }
 
                 // Maps the raw axis to about -1..1, assuming a 0..65535 range: 0 gives -1.0, 32767
@@ -1267,37 +1266,37 @@ namespace lormeRa
                 if (Math.Abs(x) > (xNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("X " + ((x >= 0) ? "(+)" : "(-)"));
-                    nowKey |= 1u << ((x >= 0) ? 0 : 1);
+                    nowKey |= 1u << (int)((x >= 0) ? MY_JOYPAD_KEY.X_POSI : MY_JOYPAD_KEY.X_NEGA);
                 }
 
                 if (Math.Abs(y) > (yNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("Y " + ((y >= 0) ? "(+)" : "(-)"));
-                    nowKey |= 1u << ((y >= 0) ? 2 : 3);
+                    nowKey |= 1u << (int)((y >= 0) ? MY_JOYPAD_KEY.Y_POSI : MY_JOYPAD_KEY.Y_NEGA);
                 }
 
                 if (Math.Abs(z) > (zNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("Z " + ((z >= 0) ? "(+)" : "(-)"));
-                    nowKey |= 1u << ((z >= 0) ? 4 : 5);
+                    nowKey |= 1u << (int)((z >= 0) ? MY_JOYPAD_KEY.Z_POSI : MY_JOYPAD_KEY.Z_NEGA);
                 }
 
                 if (Math.Abs(rx) > (xrNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("Rx " + ((rx >= 0) ? "(+)" : "(-)"));
-                    nowKey |= 1u << ((rx >= 0) ? 6 : 7);
+                    nowKey |= 1u << (int)((rx >= 0) ? MY_JOYPAD_KEY.ROT_X_POSI : MY_JOYPAD_KEY.ROT_X_NEGA);
                 }
 
                 if (Math.Abs(ry) > (yrNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("Ry " + ((ry >= 0) ? "(+)" : "(-)"));
-                    nowKey |= 1u << ((ry >= 0) ? 8 : 9);
+                    nowKey |= 1u << (int)((ry >= 0) ? MY_JOYPAD_KEY.ROT_Y_POSI : MY_JOYPAD_KEY.ROT_Y_NEGA);
                 }
 
                 if (Math.Abs(rz) > (zrNow ? 0.25f : 0.75f))
                 {
                     Debug.WriteLine("Rz " + ((rz >= 0) ? "(+)" : "(-)"));
-                    nowKey |= 1u << ((rz >= 0) ? 10 : 11);
+                    nowKey |= 1u << (int)((rz >= 0) ? MY_JOYPAD_KEY.ROT_Z_POSI : MY_JOYPAD_KEY.ROT_Z_NEGA);
                 }
             }
 
