@@ -76,7 +76,7 @@ namespace lormeRa
 
         private myKeyboardState keyboard = new myKeyboardState();
 
-        private static DirectInput diDevice = new DirectInput();
+        private static DirectInput directInput = new DirectInput();
 
         private myJoypadState joypad0 = new myJoypadState();
 
@@ -226,8 +226,8 @@ namespace lormeRa
                     xinput[i] = (xinputDevice[i].IsConnected) ? "" : DISCONNECTED;
                 }
 
-                var dinputDevice = diDevice.GetDevices(DeviceType.Gamepad, DeviceEnumerationFlags.AllDevices);
-                dinputDevice = dinputDevice.Union(diDevice.GetDevices(DeviceType.Joystick,      DeviceEnumerationFlags.AllDevices)).ToList();
+                var dinputDevice = directInput.GetDevices(DeviceType.Gamepad, DeviceEnumerationFlags.AllDevices);
+                dinputDevice = dinputDevice.Union(directInput.GetDevices(DeviceType.Joystick,      DeviceEnumerationFlags.AllDevices)).ToList();
 
                 bool checkResult = false;
                 bool exception = false;
@@ -242,7 +242,7 @@ namespace lormeRa
                     {
                         try
                         {
-                            using (SharpDX.DirectInput.Joystick joystick = new SharpDX.DirectInput.Joystick(diDevice, device.InstanceGuid))
+                            using (SharpDX.DirectInput.Joystick joystick = new SharpDX.DirectInput.Joystick(directInput, device.InstanceGuid))
                             {
                                 // Interface paths containing "ig_" belong to XInput devices, which
                                 // already have their own slots, so these are left out of the
@@ -785,7 +785,7 @@ namespace lormeRa
             {
                 if (diKeyboard == null)
                 {
-                    diKeyboard = new SharpDX.DirectInput.Keyboard(MainWindow.diDevice);
+                    diKeyboard = new SharpDX.DirectInput.Keyboard(MainWindow.directInput);
                     if (diKeyboard != null)
                     {
                         diKeyboard.Properties.BufferSize = 128;
@@ -1181,7 +1181,7 @@ namespace lormeRa
                     Clear();
                     guid = device.InstanceGuid;
                     name = device.InstanceName;
-                    diJoystick = new SharpDX.DirectInput.Joystick(MainWindow.diDevice, guid);
+                    diJoystick = new SharpDX.DirectInput.Joystick(MainWindow.directInput, guid);
                     diJoystick.Properties.BufferSize = 128;
                     diJoystick.Acquire();
                 }
