@@ -300,15 +300,15 @@ namespace lormeRa
         /// </summary>
         public void UpdateKeyAsign(object sender, EventArgs e)
         {
-            string labelXIinput0 = ZalveVo.Properties.Resources.Label_XInputController;
-            string labelDIinput0 = ZalveVo.Properties.Resources.Label_DirectInputGamePad;
+            string labelXInput = ZalveVo.Properties.Resources.Label_XInputController;
+            string labelDirectInput = ZalveVo.Properties.Resources.Label_DirectInputGamePad;
 
-            comboBoxItemXinput0.Content = labelXIinput0 + " #1 " + xinput[0];
-            comboBoxItemXinput1.Content = labelXIinput0 + " #2 " + xinput[1];
-            comboBoxItemXinput2.Content = labelXIinput0 + " #3 " + xinput[2];
-            comboBoxItemXinput3.Content = labelXIinput0 + " #4 " + xinput[3];
-            comboBoxItemJoystick0.Content = labelDIinput0 + " #1 " + joypad0.GetName();
-            comboBoxItemJoystick1.Content = labelDIinput0 + " #2 " + joypad1.GetName();
+            comboBoxItemXinput0.Content = labelXInput + " #1 " + xinput[0];
+            comboBoxItemXinput1.Content = labelXInput + " #2 " + xinput[1];
+            comboBoxItemXinput2.Content = labelXInput + " #3 " + xinput[2];
+            comboBoxItemXinput3.Content = labelXInput + " #4 " + xinput[3];
+            comboBoxItemJoystick0.Content = labelDirectInput + " #1 " + joypad0.GetName();
+            comboBoxItemJoystick1.Content = labelDirectInput + " #2 " + joypad1.GetName();
 
             comboBoxItemXinput0.Foreground = comboBoxItemXinput0.Content.ToString().Contains(MainWindow.DISCONNECTED) ? Brushes.Gray : Brushes.Black;
             comboBoxItemXinput1.Foreground = comboBoxItemXinput1.Content.ToString().Contains(MainWindow.DISCONNECTED) ? Brushes.Gray : Brushes.Black;
@@ -567,11 +567,11 @@ namespace lormeRa
                         // and then into the label for the current culture, so the file does not
                         // depend on the language shown.
                         Key result = myKeyboardState.GetDIKey(sb.ToString());
-                        string extnedKey = DISABLED;
+                        string keyLabel = DISABLED;
                         if (result != Key.Unknown) {
-                            extnedKey = cultureSetting.GetCurrentCultureKeyStr(result);
+                            keyLabel = cultureSetting.GetCurrentCultureKeyStr(result);
                         }
-                        textBox.Text = extnedKey;
+                        textBox.Text = keyLabel;
 
                     }
                     if (panelUnable != null)
@@ -694,12 +694,12 @@ namespace lormeRa
                 file.Delete();
             }
 
-            FileInfo file2 = new FileInfo(iniBackupFilePath);
-            if (file2.Exists)
+            FileInfo backupFile = new FileInfo(iniBackupFilePath);
+            if (backupFile.Exists)
             {
-                file2.Attributes = System.IO.FileAttributes.Normal;
-                file2.CopyTo(iniFilePath);
-                file2.Delete();
+                backupFile.Attributes = System.IO.FileAttributes.Normal;
+                backupFile.CopyTo(iniFilePath);
+                backupFile.Delete();
             }
         }
 
